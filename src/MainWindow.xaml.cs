@@ -346,6 +346,13 @@ namespace OutlookSync
                         break;
 
                     case RunningStatus.SettingAccount:
+                        // A changed profile, account or host drops the local calendars before the
+                        // login, as the main page's account change does.
+                        if (_bCleanOutlook)
+                        {
+                            RDOUtil.removeAllM2KCalendar();
+                        }
+
                         switch (M2KUtil.login())
                         {
                             case 0:
