@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.IO;
 using System.Linq;
 using Redemption;
 using Utility;
@@ -10,38 +9,15 @@ using Xunit;
 namespace OutlookSync.Tests
 {
     [Collection("Static")]
-    public class CalendarSyncTests : IDisposable
+    public class CalendarSyncTests : SyncTestBase
     {
         private static readonly Tuple<string, M2KCalendarType> personal1 = Tuple.Create("1", M2KCalendarType.Personal);
         private static readonly Tuple<string, M2KCalendarType> personal2 = Tuple.Create("2", M2KCalendarType.Personal);
         private static readonly Tuple<string, M2KCalendarType> shared7 = Tuple.Create("7", M2KCalendarType.Shared);
 
-        private readonly TestServer _server;
-        private readonly string _sDir;
-        private readonly List<ProgressChangedEventArgs> _lstProgress = new List<ProgressChangedEventArgs>();
-
         public CalendarSyncTests()
         {
-            Settings.conf = new Settings.Configuration();
-            Settings.syncData = new Settings.SyncData();
-            _server = new TestServer();
-            _sDir = Directory.CreateTempSubdirectory("calsync").FullName;
-            string sDb = Path.Combine(_sDir, "status_database");
-            Assert.True(StatusDatabase.CreateDatabase(sDb));
-            StatusDatabase.initDbConnection(sDb);
             CalendarSyncStatus.setIsValid(false);
-
-            // Account setup: the profile list's default profile, its default store.
-            Settings.account.sProfile = new RDOSession().Profiles.DefaultProfileName;
-            Assert.True(Settings.account.updateStore(_sDir));
-            Assert.True(RDOUtil.loadProfileAndStore(Settings.account.sProfile, Settings.account.sStore));
-        }
-
-        public void Dispose()
-        {
-            StatusDatabase.closeDbConnection();
-            _server.Stop();
-            Directory.Delete(_sDir, true);
         }
 
         /// <summary>
@@ -66,8 +42,7 @@ namespace OutlookSync.Tests
             {
                 server[type] = M2KUtil.getCalendarsByType(type);
             }
-            BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
-            bw.ProgressChanged += (s, e) => _lstProgress.Add(e);
+            BackgroundWorker bw = worker();
             foreach (M2KCalendarType type in server.Keys)
             {
                 bool bDefaultMode = type == M2KCalendarType.Personal && Settings.conf.bDefaultMode;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using M2KContactLibrary;
 using Redemption;
 using Utility;
@@ -12,35 +10,14 @@ using Xunit;
 namespace OutlookSync.Tests
 {
     [Collection("Static")]
-    public class ContactSyncTests : IDisposable
+    public class ContactSyncTests : SyncTestBase
     {
-        private readonly TestServer _server;
-        private readonly string _sDir;
-        private readonly List<ProgressChangedEventArgs> _lstProgress = new List<ProgressChangedEventArgs>();
-
         public ContactSyncTests()
         {
-            Settings.conf = new Settings.Configuration();
-            Settings.syncData = new Settings.SyncData();
             Settings.syncData.adbList.AddRange(new[] { "", "corp" });
-            _server = new TestServer();
-            _sDir = Directory.CreateTempSubdirectory("adbsync").FullName;
-            string sDb = Path.Combine(_sDir, "status_database");
-            Assert.True(StatusDatabase.CreateDatabase(sDb));
-            StatusDatabase.initDbConnection(sDb);
-            Settings.account.sProfile = new RDOSession().Profiles.DefaultProfileName;
-            Assert.True(Settings.account.updateStore(_sDir));
-            Assert.True(RDOUtil.loadProfileAndStore(Settings.account.sProfile, Settings.account.sStore));
             // Outlook's in-memory store lives as long as the process: each test starts without the folders.
             RDOUtil.getContactsFolder("Personal address book").Delete();
             RDOUtil.getContactsFolder("Company").Delete();
-        }
-
-        public void Dispose()
-        {
-            StatusDatabase.closeDbConnection();
-            _server.Stop();
-            Directory.Delete(_sDir, true);
         }
 
         /// <summary>
@@ -49,9 +26,7 @@ namespace OutlookSync.Tests
         private void sync()
         {
             Assert.Equal(M2KErrorNum.SUCCESS, M2KUtil.login());
-            BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
-            bw.ProgressChanged += (s, e) => { lock (_lstProgress) { _lstProgress.Add(e); } };
-            var csPlugin = new ContactSynchronizer(new ContactSyncStatus(Path.Combine(_sDir, "contact_sync_status")), bw);
+            var csPlugin = new ContactSynchronizer(new ContactSyncStatus(Path.Combine(_sDir, "contact_sync_status")), worker());
             csPlugin.defaultName = "Personal address book";
             csPlugin.doSync();
         }
@@ -77,7 +52,7 @@ namespace OutlookSync.Tests
             Assert.Equal("Dave Lin", Assert.Single(folder("Company")).FullName);
             foreach (string adbId in new[] { "", "corp" })
             {
-                Assert.True(SpinWait.SpinUntil(() => { lock (_lstProgress) { return _lstProgress.Any(e => e.ProgressPercentage == 100 && new SyncItem(adbId).Equals(e.UserState)); } }, 5000));
+                Assert.Equal(100, _lstProgress.Last(e => new SyncItem(adbId).Equals(e.UserState)).ProgressPercentage);
             }
         }
 

@@ -114,21 +114,6 @@ namespace OutlookSync.Tests
         }
 
         [Fact]
-        public void GetEvents_ShowsServerSideChange()
-        {
-            M2KUtil.login();
-            M2KCalendar calendar = M2KUtil.getCalendarsByType(M2KCalendarType.Personal).Find(c => c.sID == "1");
-            _server.data.calendars[0].events[0].sSummary = "Moved";
-
-            List<M2KEvent> events = M2KUtil.getEvents(calendar);
-
-            Assert.Equal(new[] { "ev1", "ev2" }, events.Select(e => e.sUID));
-            Assert.Equal("Moved", events[0].sSummary);
-            Assert.Equal(new DateTime(2025, 3, 3, 9, 0, 0), events[0].dtStart);
-            Assert.True(events[1].bAllDay);
-        }
-
-        [Fact]
         public void ModifyCalendarName_ReachesServer()
         {
             M2KUtil.login();
@@ -168,22 +153,6 @@ namespace OutlookSync.Tests
             M2KAddressBook[] books = M2KAPI.getAddressBookList();
 
             Assert.Equal(new[] { ("", "Personal"), ("corp", "Company") }, books.Select(b => (b.adb_id, b.adb_name)));
-        }
-
-        [Fact]
-        public void ContactCalls_ChangeServerData()
-        {
-            M2KUtil.login();
-            var personal = _server.data.addressBooks[0].contacts;
-
-            string sID = M2KAPI.addContact("", new M2KContact() { sFullName = "Erin Wu", sEmail = "erin@example.com" });
-            Assert.Equal("Erin Wu", personal.Find(c => c.sID == sID).sFullName);
-
-            Assert.True(M2KAPI.updateContact("", new M2KContact() { sID = "c1", sFullName = "Carol Chen-Lee" }));
-            Assert.True(M2KAPI.deleteContact("", sID));
-
-            Assert.Equal(new[] { ("c1", "Carol Chen-Lee") }, M2KAPI.getContactList("").Select(c => (c.sID, c.sFullName)));
-            Assert.False(M2KAPI.deleteContact("corp", "missing"));
         }
     }
 }

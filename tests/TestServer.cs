@@ -1,8 +1,13 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using M2KServer;
+using Redemption;
 using Utility;
+using Xunit;
 
 namespace OutlookSync.Tests
 {
@@ -77,6 +82,48 @@ namespace OutlookSync.Tests
         public void Stop()
         {
             host.Stop();
+            Directory.Delete(_sDir, true);
+        }
+    }
+
+    /// <summary>
+    /// A sync test's world: fresh settings, the stand-in server, a new status database in a temp folder,
+    /// and the default profile's store loaded as account setup leaves it.
+    /// </summary>
+    public abstract class SyncTestBase : IDisposable
+    {
+        protected readonly TestServer _server;
+        protected readonly string _sDir;
+        protected readonly List<ProgressChangedEventArgs> _lstProgress = new List<ProgressChangedEventArgs>();
+
+        protected SyncTestBase()
+        {
+            Settings.conf = new Settings.Configuration();
+            Settings.syncData = new Settings.SyncData();
+            _server = new TestServer();
+            _sDir = Directory.CreateTempSubdirectory("sync").FullName;
+            string sDb = Path.Combine(_sDir, "status_database");
+            Assert.True(StatusDatabase.CreateDatabase(sDb));
+            StatusDatabase.initDbConnection(sDb);
+            Settings.account.sProfile = new RDOSession().Profiles.DefaultProfileName;
+            Assert.True(Settings.account.updateStore(_sDir));
+            Assert.True(RDOUtil.loadProfileAndStore(Settings.account.sProfile, Settings.account.sStore));
+        }
+
+        /// <summary>
+        /// A worker as PageMain.sync makes it; its progress lands in _lstProgress.
+        /// </summary>
+        protected BackgroundWorker worker()
+        {
+            BackgroundWorker bw = new BackgroundWorker { WorkerReportsProgress = true };
+            bw.ProgressChanged += (s, e) => _lstProgress.Add(e);
+            return bw;
+        }
+
+        public void Dispose()
+        {
+            StatusDatabase.closeDbConnection();
+            _server.Stop();
             Directory.Delete(_sDir, true);
         }
     }
