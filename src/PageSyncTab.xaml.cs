@@ -33,6 +33,9 @@ namespace OutlookSync
         {
             checkDefaultMode.IsChecked = Settings.conf.bDefaultMode;
             frameAddressBook.Navigate(_pageAddressBook);
+            // Only the selected tab is in the visual tree, so the address-book page would load its list
+            // only when its tab is opened; its Loaded handler is run now, and saveSetting can use it.
+            _pageAddressBook.RaiseEvent(new RoutedEventArgs(FrameworkElement.LoadedEvent, _pageAddressBook));
 
             // The list is fetched once; a later return to this page keeps it.
             if (_calendarLists != null)
