@@ -41,7 +41,7 @@ namespace Utility
         }
 
         /// <summary>
-        /// Signs in with the account as typed (employee ID when set, else e-mail) and keeps the session.
+        /// Signs in with sEmail (the account as typed on the account page, the session's address after it) and keeps the session.
         /// </summary>
         public static M2KErrorNum login()
         {
@@ -55,8 +55,7 @@ namespace Utility
             {
                 enforceUriToHttps();
             }
-            string sAccount = string.IsNullOrEmpty(Settings.account.sEmployeeID) ? Settings.account.sEmail : Settings.account.sEmployeeID;
-            M2KErrorNum nResult = request(HttpMethod.Post, "api/login", new { account = sAccount, password = Settings.account.sPassword }, out JToken answer);
+            M2KErrorNum nResult = request(HttpMethod.Post, "api/login", new { account = Settings.account.sEmail, password = Settings.account.sPassword }, out JToken answer);
             if (nResult != M2KErrorNum.SUCCESS)
             {
                 return nResult;

@@ -30,16 +30,25 @@ namespace OutlookSync.Tests
         }
 
         [Fact]
-        public void Login_WithEmployeeId_SessionGivesEmailAsMainWindowParsesIt()
+        public void Login_WithAlias_ThenAnotherAccount_SignsInAsTheNewAccount()
         {
-            // Account setup: the typed name goes into sEmail; MainWindow reads the real address from the session.
+            // Account setup: the typed alias goes into sEmail; MainWindow reads the real address from the session.
             Settings.account.sEmail = "E001";
 
             Assert.Equal(M2KErrorNum.SUCCESS, M2KUtil.login());
+            Assert.Equal("alice@example.com", sessionEmail());
 
-            string email = M2KUtil.session.Split(':')[0].Split(".".ToCharArray(), 2)[1];
-            Assert.Equal("alice@example.com", email);
+            // MainWindow's swap, then Ctrl+Alt+D with another account typed in.
+            Settings.account.sEmployeeID = Settings.account.sEmail;
+            Settings.account.sEmail = sessionEmail();
+            Settings.account.sEmail = "bob@example.com";
+            Settings.account.sPassword = "bobpw";
+
+            Assert.Equal(M2KErrorNum.SUCCESS, M2KUtil.login());
+            Assert.Equal("bob@example.com", sessionEmail());
         }
+
+        private static string sessionEmail() => M2KUtil.session.Split(':')[0].Split(".".ToCharArray(), 2)[1];
 
         [Fact]
         public void Login_WrongPassword_IsPasswordExpire()
