@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Data.Sqlite;
 
 namespace Utility
@@ -25,8 +26,19 @@ namespace Utility
             "nContactStatusDbID INTEGER PRIMARY KEY AUTOINCREMENT, sAdbID TEXT, sM2KContactID TEXT, " +
             "sRDOEntryID TEXT, nLastModified INTEGER, nRDOLastModified INTEGER);";
 
+        [DllImport("kernel32", CharSet = CharSet.Unicode)]
+        private static extern IntPtr LoadLibrary(string sPath);
+
         static StatusDatabase()
         {
+            // On Windows the package copies e_sqlite3.dll only to runtimes\win-x86|win-x64\native\, where
+            // .NET Framework does not look: the process's own bitness is loaded first, and the provider's
+            // import of "e_sqlite3" then reuses that module.
+            string sNative = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtimes", Environment.Is64BitProcess ? "win-x64" : "win-x86", "native", "e_sqlite3.dll");
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT && File.Exists(sNative))
+            {
+                LoadLibrary(sNative);
+            }
             SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
         }
 
