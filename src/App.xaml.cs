@@ -73,6 +73,8 @@ namespace OutlookSync
                     // the text is null.
                     MessageBox.Show(this.TryFindResource("msgDup") as string);
                     this.Shutdown();
+                    // Shutdown only takes effect after startup has run, so the duplicate ends here.
+                    Environment.Exit(0);
                 }
 
                 //check ms office

@@ -250,7 +250,7 @@ namespace OutlookSync
                         {
                             MessageBox.Show((string)TryFindResource("msgCreateDbFailed"), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             StatusDatabase.closeDbConnection();
-                            Application.Current.Shutdown();
+                            Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
                             Environment.Exit(0);
 
                             return;
@@ -758,7 +758,7 @@ namespace OutlookSync
                         MessageBox.Show((string)TryFindResource("msgMigrateFailed"));
                         icon.Visible = false;
                         icon.Dispose();
-                        Application.Current.Shutdown();
+                        Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
                         Environment.Exit(0);
                     }
                 }

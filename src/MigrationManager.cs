@@ -163,7 +163,7 @@ namespace OutlookSync
                     {
                         // The first failed move stops the loop. Files already moved stay in the
                         // backup folder.
-                        Log.Write(LogLevel.Fatal, "Move {0} to back up folder failed", ioe.ToString());
+                        Log.Write(LogLevel.Fatal, "Move {0} to back up folder failed, exception: {1}", fileName, ioe.ToString());
                         return false;
                     }
                 }

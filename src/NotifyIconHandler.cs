@@ -290,6 +290,7 @@ namespace OutlookSync
                 return;
             }
             (sender as MenuItem)!.Checked = !(sender as MenuItem)!.Checked;
+            Icon oldIcon = icon.Icon;
             if ((sender as MenuItem)!.Checked)
             {
                 window.timer.Stop();
@@ -301,6 +302,8 @@ namespace OutlookSync
                 window.timer.Start();
                 icon.Icon = new Icon("./image/outlook-sync.ico");
             }
+            // The replaced icon is no longer shown, so its handle is released.
+            oldIcon.Dispose();
         }
         private void setPermissionNotification(object sender, EventArgs e)
         {

@@ -343,12 +343,14 @@ namespace OutlookSync
 
             if (Settings.account.sProfile != comboProfile.SelectedItem.ToString())
             {
+                string sOldProfile = Settings.account.sProfile;
                 Settings.account.sProfile = comboProfile.SelectedItem.ToString();
 
-                // Returns false once the profile has already been stored, so the remaining fields
-                // are not saved.
+                // Returns false with the old profile put back, so the next save tries the store
+                // again; the remaining fields are not saved.
                 if (!Settings.account.updateStore(Constant.appPath))
                 {
+                    Settings.account.sProfile = sOldProfile;
                     Log.Write(LogLevel.ERROR, "Failed to update store in save setting.");
                     MessageBox.Show(this.TryFindResource("msgStoreFail") as string);
                     return false;

@@ -48,9 +48,10 @@ namespace OutlookSync
             bwLoad.RunWorkerCompleted += (s, o) =>
             {
                 // A null list means the fetch failed, so the user is sent back to the account
-                // page.
+                // page, and the next load of this page fetches the list again.
                 if (addressBookList == null)
                 {
+                    bwLoad = null;
                     MessageBox.Show(this.TryFindResource("msgGetAddressBookFail") as string);
                     App.window.GoToAccountPage();
                     return;

@@ -98,7 +98,8 @@ namespace OutlookSync
         public void sync(bool bSyncAdb = true, bool bCheckRestart = false)
         {
             // Re-entry guard: while a sync is running, or before the main window is initialised,
-            // further calls are ignored. _bSyncing is cleared only in RunWorkerCompleted.
+            // further calls are ignored. _bSyncing is cleared in RunWorkerCompleted, or when the
+            // database is missing.
             if (_bSyncing || !_stMain.isInit) return;
             _bSyncing = true;
 
@@ -114,6 +115,14 @@ namespace OutlookSync
             if (!File.Exists(Constant.dbFile))
             {
                 _stMain.GoPageError(this.TryFindResource("msgDbNotFound") as string);
+                // As after any other failed run, the next try comes one interval later.
+                _stMain.tCalendarLastSync = DateTime.Now;
+                if (bSyncAdb)
+                {
+                    _stMain.tContactLastSync = DateTime.Now;
+                    _stMain.tDelayContactSync = DateTime.MaxValue;
+                }
+                _bSyncing = false;
                 return;
             }
 
@@ -189,6 +198,7 @@ namespace OutlookSync
                     if (personal_calendars == null || shared_calendars == null || public_calendars == null)
                     {
                         Log.Write(LogLevel.ERROR, "Cannot get calendar from server");
+                        errorMsg = this.TryFindResource("msgGetCalendarFail") as string;
                         return;
                     }
 

@@ -56,6 +56,8 @@ namespace OutlookSync
                 _calendarLists = o.Result as List<M2KCalendar>[];
                 if (_calendarLists == null || Array.IndexOf(_calendarLists, null) >= 0)
                 {
+                    // The next load of this page fetches the calendars again.
+                    _calendarLists = null;
                     MessageBox.Show(this.TryFindResource("msgGetCalendarFail") as string);
                     App.window.GoToAccountPage();
                     return;
