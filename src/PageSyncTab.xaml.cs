@@ -53,15 +53,15 @@ namespace OutlookSync
             };
             bwLoad.RunWorkerCompleted += (s, o) =>
             {
-                _calendarLists = o.Result as List<M2KCalendar>[];
-                if (_calendarLists == null || Array.IndexOf(_calendarLists, null) >= 0)
+                // Only a complete result is kept, so after a failure the next load fetches again.
+                var calendarLists = o.Result as List<M2KCalendar>[];
+                if (calendarLists == null || Array.IndexOf(calendarLists, null) >= 0)
                 {
-                    // The next load of this page fetches the calendars again.
-                    _calendarLists = null;
                     MessageBox.Show(this.TryFindResource("msgGetCalendarFail") as string);
                     App.window.GoToAccountPage();
                     return;
                 }
+                _calendarLists = calendarLists;
 
                 StackPanel[] stacks = { stackPersonal, stackShared, stackPublic };
                 for (int i = 0; i < stacks.Length; i++)
