@@ -495,7 +495,7 @@ namespace OutlookSync
                 // Contacts sync immediately only when no startup delay is set and the interval
                 // index is within the table; an index past the end of the table turns timed
                 // contact sync off.
-                _pageMain.sync(!Settings.conf.bDelayContactSync && Settings.conf.nContactSyncIntervalIndex < Constant.contactSyncInterval.Length ? true : false, false);
+                _pageMain.sync(!Settings.conf.bDelayContactSync && Settings.conf.nContactSyncIntervalIndex < Constant.contactSyncInterval.Length, false);
             }
             else if (timer != null)
             {

@@ -135,8 +135,6 @@ namespace OutlookSync
                 Directory.CreateDirectory(backupFolder);
             }
 
-            int backupCount = 0;
-
             // Matching is by substring, so any file whose name contains either name is moved, not
             // only the two exact files.
             foreach (string filePath in Directory.GetFiles(path))
@@ -156,7 +154,6 @@ namespace OutlookSync
                         // 無覆蓋參數的版本做 replace
                         File.Move(filePath, backupPath);
 
-                        backupCount++;
                         Log.Write(LogLevel.Info, "Move {0} to back up folder success", fileName);
                     }
                     catch (Exception ioe)

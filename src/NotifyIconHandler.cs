@@ -54,7 +54,7 @@ namespace OutlookSync
             // null.
             setTextFuncList.Add(delegate
             {
-                itemShowWindow.Text = (window.TryFindResource("msgShowMainWindow") as string)!;
+                itemShowWindow.Text = (window.TryFindResource("msgShowMainWindow") as string);
             });
             itemShowWindow.Index = 1;
             itemShowWindow.Click += new EventHandler(showWindow);
@@ -63,7 +63,7 @@ namespace OutlookSync
             MenuItem itemPause = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemPause.Text = (window.TryFindResource("msgSyncPause") as string)!;
+                itemPause.Text = (window.TryFindResource("msgSyncPause") as string);
             });
             itemPause.Click += new EventHandler(pauseSync);
 
@@ -71,14 +71,14 @@ namespace OutlookSync
             MenuItem itemSetInterval = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemSetInterval.Text = (window.TryFindResource("msgCalendarSyncInterval") as string)!;
+                itemSetInterval.Text = (window.TryFindResource("msgCalendarSyncInterval") as string);
             });
 
             //  Define encrypted connection function
             MenuItem itemEncryptedConnection = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemEncryptedConnection.Text = (window.TryFindResource("msgEnforceEncryptedConnection") as string)!;
+                itemEncryptedConnection.Text = (window.TryFindResource("msgEnforceEncryptedConnection") as string);
             });
             itemEncryptedConnection.Click += new EventHandler(setEncryptedConnection);
             itemEncryptedConnection.Checked = Settings.conf.bEncryptedConnectionMode;
@@ -106,7 +106,7 @@ namespace OutlookSync
             MenuItem itemSetContactInterval = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemSetContactInterval.Text = (window.TryFindResource("msgContactSyncInterval") as string)!;
+                itemSetContactInterval.Text = (window.TryFindResource("msgContactSyncInterval") as string);
             });
 
             //  contact sync interval
@@ -122,7 +122,7 @@ namespace OutlookSync
                     // the array.
                     if (itemInterval.Index == Constant.contactSyncInterval.Length)
                     {
-                        itemInterval.Text = (window.TryFindResource("msgManual") as string)!;
+                        itemInterval.Text = (window.TryFindResource("msgManual") as string);
                     }
                     else
                     {
@@ -138,7 +138,7 @@ namespace OutlookSync
             itemRunStartup = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemRunStartup.Text = (window.TryFindResource("msgRunAtStartup") as string)!;
+                itemRunStartup.Text = (window.TryFindResource("msgRunAtStartup") as string);
             });
             itemRunStartup.Click += new EventHandler(runStartup);
             itemRunStartup.Checked = Settings.conf.bRunStartup;
@@ -147,7 +147,7 @@ namespace OutlookSync
             MenuItem itemDebug = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemDebug.Text = (window.TryFindResource("msgDebug") as string)!;
+                itemDebug.Text = (window.TryFindResource("msgDebug") as string);
             });
             itemDebug.Click += new EventHandler(setLogLevel);
             itemDebug.Checked = Settings.conf.nLogLevel == LogLevel.DEBUG;
@@ -156,7 +156,7 @@ namespace OutlookSync
             MenuItem itemOpenLog = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemOpenLog.Text = (window.TryFindResource("msgOpenLog") as string)!;
+                itemOpenLog.Text = (window.TryFindResource("msgOpenLog") as string);
             });
             itemOpenLog.Click += new EventHandler(openLog);
 
@@ -164,7 +164,7 @@ namespace OutlookSync
             MenuItem itemOpenScanPST = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemOpenScanPST.Text = (window.TryFindResource("msgOpenScanPST") as string)!;
+                itemOpenScanPST.Text = (window.TryFindResource("msgOpenScanPST") as string);
             });
             itemOpenScanPST.Click += new EventHandler(openScanPST);
 
@@ -172,7 +172,7 @@ namespace OutlookSync
             MenuItem itemOpenAccCleaner = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemOpenAccCleaner.Text = (window.TryFindResource("msgOpenAccCleaner") as string)!;
+                itemOpenAccCleaner.Text = (window.TryFindResource("msgOpenAccCleaner") as string);
             });
             itemOpenAccCleaner.Click += new EventHandler(openAccCleaner);
 
@@ -180,7 +180,7 @@ namespace OutlookSync
             MenuItem itemCompatibility = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemCompatibility.Text = (window.TryFindResource("msgCompatibility") as string)!;
+                itemCompatibility.Text = (window.TryFindResource("msgCompatibility") as string);
             });
             itemCompatibility.Click += new EventHandler(setCompatibility);
             itemCompatibility.Checked = Settings.conf.bCompatibilityMode;
@@ -189,7 +189,7 @@ namespace OutlookSync
             MenuItem itemPermissionNotification = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemPermissionNotification.Text = (window.TryFindResource("msgPermissionNotification") as string)!;
+                itemPermissionNotification.Text = (window.TryFindResource("msgPermissionNotification") as string);
             });
             itemPermissionNotification.Click += new EventHandler(setPermissionNotification);
             // When the notification setting was never stored (null), notifications count as on.
@@ -199,7 +199,7 @@ namespace OutlookSync
             MenuItem itemExitWindow = new MenuItem();
             setTextFuncList.Add(delegate
             {
-                itemExitWindow.Text = (window.TryFindResource("msgExit") as string)!;
+                itemExitWindow.Text = (window.TryFindResource("msgExit") as string);
             });
             itemExitWindow.Click += new EventHandler(exitWindow);
 
@@ -261,7 +261,7 @@ namespace OutlookSync
         }
         private void setEncryptedConnection(object sender, EventArgs e)
         {
-            MenuItem s = (sender as MenuItem)!;
+            MenuItem s = (sender as MenuItem);
             s.Checked = !s.Checked;
             // The setting is saved even when no mail server is configured yet. The URI is then
             // left alone until one exists.
@@ -289,9 +289,9 @@ namespace OutlookSync
             {
                 return;
             }
-            (sender as MenuItem)!.Checked = !(sender as MenuItem)!.Checked;
+            (sender as MenuItem).Checked = !(sender as MenuItem).Checked;
             Icon oldIcon = icon.Icon;
-            if ((sender as MenuItem)!.Checked)
+            if ((sender as MenuItem).Checked)
             {
                 window.timer.Stop();
                 // The grey icon is the only visible sign in the tray that syncing is paused.
@@ -307,21 +307,21 @@ namespace OutlookSync
         }
         private void setPermissionNotification(object sender, EventArgs e)
         {
-            MenuItem s = (sender as MenuItem)!;
+            MenuItem s = (sender as MenuItem);
             s.Checked = !s.Checked;
             Settings.conf.bNotificationMode = s.Checked;
             Settings.save(Settings.type.Configuration);
         }
         private void setInterval(object sender, EventArgs e)
         {
-            MenuItem item = (sender as MenuItem)!;
+            MenuItem item = (sender as MenuItem);
             // The item's position in the submenu is stored as the index into
             // Constant.calendarSyncInterval.
             Settings.conf.nCalendarSyncIntervalIndex = item.Index;
             Settings.save(Settings.type.Configuration);
             // Only one interval is checked at a time, so all siblings are cleared before the
             // chosen one is checked.
-            foreach (MenuItem IntervalItem in (item.Parent as MenuItem)!.MenuItems)
+            foreach (MenuItem IntervalItem in (item.Parent as MenuItem).MenuItems)
             {
                 IntervalItem.Checked = false;
             }
@@ -330,11 +330,11 @@ namespace OutlookSync
         }
         private void setContactInterval(object sender, EventArgs e)
         {
-            MenuItem s = (sender as MenuItem)!;
+            MenuItem s = (sender as MenuItem);
             // Saving Length here, for the last item, selects manual contact sync.
             Settings.conf.nContactSyncIntervalIndex = s.Index;
             Settings.save(Settings.type.Configuration);
-            foreach (MenuItem IntervalItem in (s.Parent as MenuItem)!.MenuItems)
+            foreach (MenuItem IntervalItem in (s.Parent as MenuItem).MenuItems)
             {
                 IntervalItem.Checked = false;
             }
@@ -345,7 +345,7 @@ namespace OutlookSync
         {
             // The new state is the opposite of the current check mark. It is computed before
             // setRunStartup changes that mark.
-            bool check = !(sender as MenuItem)!.Checked;
+            bool check = !(sender as MenuItem).Checked;
             setRunStartup(check);
             // The account page is updated only when it is loaded and has its checkbox, so both UIs
             // stay in step.
@@ -356,10 +356,10 @@ namespace OutlookSync
         }
         private void setLogLevel(object sender, EventArgs e)
         {
-            (sender as MenuItem)!.Checked = !(sender as MenuItem)!.Checked;
+            (sender as MenuItem).Checked = !(sender as MenuItem).Checked;
             // The debug item switches between DEBUG and INFO only. Any other stored level is
             // replaced with INFO on the first toggle.
-            Log.Level = (sender as MenuItem)!.Checked ? LogLevel.DEBUG : LogLevel.INFO;
+            Log.Level = (sender as MenuItem).Checked ? LogLevel.DEBUG : LogLevel.INFO;
             Settings.conf.nLogLevel = Log.Level;
             Settings.save(Settings.type.Configuration);
         }
@@ -381,7 +381,7 @@ namespace OutlookSync
         {
             // Answering No cancels. Closing the box another way counts as neither Yes nor No, so
             // the tool still proceeds.
-            if (System.Windows.MessageBox.Show((window.TryFindResource("msgScanPSTConfirm") as string)!, "", System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No) return;
+            if (System.Windows.MessageBox.Show((window.TryFindResource("msgScanPSTConfirm") as string), "", System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No) return;
             string[] pfArray = { "Program Files (x86)", "Program Files" };
             string[] officeVersion = { "Office12", "Office14", "Office15", "Office16", "root\\Office16" };
             // Folders are checked in a fixed order: x86 Program Files first, then older Office
@@ -399,7 +399,7 @@ namespace OutlookSync
                             // The PST path is copied to the clipboard before the tool starts, so
                             // the user can paste it into the tool.
                             System.Windows.Clipboard.SetText(pstPath);
-                            System.Windows.MessageBox.Show(string.Format((window.TryFindResource("msgScanPSTNote") as string)!, pstPath));
+                            System.Windows.MessageBox.Show(string.Format((window.TryFindResource("msgScanPSTNote") as string), pstPath));
                         }
                         Process.Start(filePath);
                         // This app closes after launching the repair tool. Nothing after this
@@ -413,7 +413,7 @@ namespace OutlookSync
         }
         private void openAccCleaner(object sender, EventArgs e)
         {
-            if (System.Windows.MessageBox.Show((window.TryFindResource("msgAccCleanerConfirm") as string)!, "", System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No) return;
+            if (System.Windows.MessageBox.Show((window.TryFindResource("msgAccCleanerConfirm") as string), "", System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No) return;
             string filePath = Constant.pathAccCleaner;
             if(!File.Exists(filePath))
             {
@@ -434,7 +434,7 @@ namespace OutlookSync
         }
         private void setCompatibility(object sender, EventArgs e)
         {
-            MenuItem s = (sender as MenuItem)!;
+            MenuItem s = (sender as MenuItem);
             s.Checked = !s.Checked;
             Settings.conf.bCompatibilityMode = s.Checked;
             Settings.save(Settings.type.Configuration);

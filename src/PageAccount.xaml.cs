@@ -255,8 +255,7 @@ namespace OutlookSync
         void setComboProfile()
         {
             try {
-                object projClass = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29AB7A12-B531-450E-8F7A-EA94C2F3C05F")));
-                RDOSession session = (RDOSession)projClass;
+                RDOSession session = (RDOSession)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("29AB7A12-B531-450E-8F7A-EA94C2F3C05F")));
                 RDOProfiles profiles = session.Profiles;
 
                 // Redemption profile collections are 1-based, hence the i - 1 for the combo index.

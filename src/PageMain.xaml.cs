@@ -135,7 +135,6 @@ namespace OutlookSync
             stackLog.Children.Clear();
 
             DateTime stStartTime = DateTime.Now;
-            DateTime stEndTime = DateTime.Now;
 
             // Run on background_thread.
             var bw = new BackgroundWorker();
@@ -311,7 +310,6 @@ namespace OutlookSync
                     // Import adb into local.
                     if (bSyncAdb) { syncAddressBook(s); }
 
-                    stEndTime = DateTime.Now;
                     Log.Write(LogLevel.DEBUG, "End sync");
                 }
                 catch(Exception e)
@@ -347,8 +345,6 @@ namespace OutlookSync
                 }
                 else
                 {
-                    TimeSpan ts = stEndTime - stStartTime;
-                    double mSeconds = ts.TotalSeconds;
                     // The start time, not the end time, is stored as the last sync time, so
                     // anything changed on the server while this run was in progress falls after
                     // the stored mark.

@@ -38,7 +38,7 @@ namespace OutlookSync
 		{
 			// The retry count is always shown as 0.
 			this.txtRetryInfo.Text = string.Format(TryFindResource("labelRetryStr") as string, 0);
-			this.checkRememberPass.IsChecked = (bool)Settings.account.bRememberPass;
+			this.checkRememberPass.IsChecked = Settings.account.bRememberPass;
 		}
 
 		private void Page_KeyDown(object sender, KeyEventArgs e)

@@ -45,7 +45,7 @@ namespace OutlookSync
             set
             {
                 this._progress = value;
-                this.pbProgress.Value = (double)this._progress;
+                this.pbProgress.Value = this._progress;
                 this.tbComment.Text = string.Format("{0}%", this._progress);
 
                 // Only exactly 100 switches to the finished view. Later lower values update the
