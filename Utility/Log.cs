@@ -5,16 +5,13 @@ namespace Utility
 {
     /// <summary>
     /// Log levels, most severe first: a message is written when its level is not above Log.Level.
-    /// ERROR and INFO are the same levels as Error and Info under a second name.
     /// </summary>
     public enum LogLevel
     {
         Fatal = 0,
         Error = 1,
-        ERROR = Error,
         Warn = 2,
         Info = 3,
-        INFO = Info,
         DEBUG = 4,
         AllInfo = 5
     }

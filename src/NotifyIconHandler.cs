@@ -326,7 +326,7 @@ namespace OutlookSync
                 IntervalItem.Checked = false;
             }
             item.Checked = true;
-            Log.Write(LogLevel.INFO, "Change calendar interval of sync to " + item.Text);
+            Log.Write(LogLevel.Info, "Change calendar interval of sync to " + item.Text);
         }
         private void setContactInterval(object sender, EventArgs e)
         {
@@ -339,7 +339,7 @@ namespace OutlookSync
                 IntervalItem.Checked = false;
             }
             s.Checked = true;
-            Log.Write(LogLevel.INFO, "Change contact interval of sync to " + s.Text);
+            Log.Write(LogLevel.Info, "Change contact interval of sync to " + s.Text);
         }
         private void runStartup(object sender, EventArgs e)
         {
@@ -357,9 +357,9 @@ namespace OutlookSync
         private void setLogLevel(object sender, EventArgs e)
         {
             (sender as MenuItem).Checked = !(sender as MenuItem).Checked;
-            // The debug item switches between DEBUG and INFO only. Any other stored level is
-            // replaced with INFO on the first toggle.
-            Log.Level = (sender as MenuItem).Checked ? LogLevel.DEBUG : LogLevel.INFO;
+            // The debug item switches between DEBUG and Info only. Any other stored level is
+            // replaced with Info on the first toggle.
+            Log.Level = (sender as MenuItem).Checked ? LogLevel.DEBUG : LogLevel.Info;
             Settings.conf.nLogLevel = Log.Level;
             Settings.save(Settings.type.Configuration);
         }
@@ -429,7 +429,7 @@ namespace OutlookSync
             }
             catch (Exception ex)
             {
-                Log.Write(LogLevel.ERROR, "Open AccCleaner failed, exception: {0}", ex.ToString());
+                Log.Write(LogLevel.Error, "Open AccCleaner failed, exception: {0}", ex.ToString());
             }
         }
         private void setCompatibility(object sender, EventArgs e)

@@ -197,7 +197,7 @@ namespace OutlookSync
             } 
             catch (Exception ex)
             {
-                Log.Write(LogLevel.ERROR, "Wrong default language: {0}, Exception: {1}", Constant.defaultLang, ex.ToString());
+                Log.Write(LogLevel.Error, "Wrong default language: {0}, Exception: {1}", Constant.defaultLang, ex.ToString());
             }
 
             comboLang.SelectedIndex = index;
@@ -221,7 +221,7 @@ namespace OutlookSync
             }
             catch (Exception e)
             {
-                Log.Write(LogLevel.ERROR, "Load {0} language resource failed, Exception: {1}", lang, e.ToString());
+                Log.Write(LogLevel.Error, "Load {0} language resource failed, Exception: {1}", lang, e.ToString());
             }
 
             // Falls back to zh-TW when the requested dictionary fails to load or is not a
@@ -234,7 +234,7 @@ namespace OutlookSync
                 }
                 catch (Exception e)
                 {
-                    Log.Write(LogLevel.ERROR, "Load default language resource failed, Exception: {0}", e.ToString());
+                    Log.Write(LogLevel.Error, "Load default language resource failed, Exception: {0}", e.ToString());
                 }
             }
 
@@ -275,7 +275,7 @@ namespace OutlookSync
                 }
             } catch(Exception e)
             {
-                Log.Write(LogLevel.ERROR, "Fail to get profiles, Exception: {0}", e.ToString());
+                Log.Write(LogLevel.Error, "Fail to get profiles, Exception: {0}", e.ToString());
             }
         }
 
@@ -350,7 +350,7 @@ namespace OutlookSync
                 if (!Settings.account.updateStore(Constant.appPath))
                 {
                     Settings.account.sProfile = sOldProfile;
-                    Log.Write(LogLevel.ERROR, "Failed to update store in save setting.");
+                    Log.Write(LogLevel.Error, "Failed to update store in save setting.");
                     MessageBox.Show(this.TryFindResource("msgStoreFail") as string);
                     return false;
                 }
@@ -364,7 +364,7 @@ namespace OutlookSync
             }
             catch (Exception e)
             {
-                Log.Write(LogLevel.ERROR, "Error when get language setting, Exception: {0}", e.ToString());
+                Log.Write(LogLevel.Error, "Error when get language setting, Exception: {0}", e.ToString());
             }
 
             return true;

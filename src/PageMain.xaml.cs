@@ -74,7 +74,7 @@ namespace OutlookSync
             // Restart myself
             if(mem > 524288000L)
             {
-                Log.Write(LogLevel.INFO, $"Restart with TotalMemory: {mem}");
+                Log.Write(LogLevel.Info, $"Restart with TotalMemory: {mem}");
                 Restart();
                 return true;
             }
@@ -87,7 +87,7 @@ namespace OutlookSync
             {
                 if((DateTime.Now - _stMain.tAppStart).TotalHours > 5)
                 {
-                    Log.Write(LogLevel.INFO, "Restart with DateTime");
+                    Log.Write(LogLevel.Info, "Restart with DateTime");
                     Restart();
                     return true;
                 }
@@ -171,7 +171,7 @@ namespace OutlookSync
                     catch(Exception e)
                     {
                         errorMsg = (this.TryFindResource("msgLoadCalendarSyncStatusError") as string) + e.ToString();
-                        Log.Write(LogLevel.ERROR, "load CalendarSyncStatus failed, err: {0}", e.ToString());
+                        Log.Write(LogLevel.Error, "load CalendarSyncStatus failed, err: {0}", e.ToString());
                         return;
                     }
                     syncCalendars = Settings.syncData.SyncCalendars;
@@ -196,7 +196,7 @@ namespace OutlookSync
 
                     if (personal_calendars == null || shared_calendars == null || public_calendars == null)
                     {
-                        Log.Write(LogLevel.ERROR, "Cannot get calendar from server");
+                        Log.Write(LogLevel.Error, "Cannot get calendar from server");
                         errorMsg = this.TryFindResource("msgGetCalendarFail") as string;
                         return;
                     }
@@ -221,7 +221,7 @@ namespace OutlookSync
                                     calendar = personal_calendars.Find(x => x.sID == i.Item1);
                                     if (calendar == null) 
                                     {
-                                        Log.Write(LogLevel.INFO, "calendar is deleted, type: personal, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
+                                        Log.Write(LogLevel.Info, "calendar is deleted, type: personal, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
                                         continue; 
                                     }
                                     strDisplayName = calendar.sDisplayName;
@@ -234,7 +234,7 @@ namespace OutlookSync
                                     calendar = shared_calendars.Find(x => x.sID == i.Item1);
                                     if (calendar == null) 
                                     {
-                                        Log.Write(LogLevel.INFO, "calendar is deleted, type: shared, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
+                                        Log.Write(LogLevel.Info, "calendar is deleted, type: shared, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
                                         continue; 
                                     }
                                     strDisplayName = calendar.sDisplayName;
@@ -248,7 +248,7 @@ namespace OutlookSync
                                     calendar = public_calendars.Find(x => x.sID == i.Item1);
                                     if (calendar == null) 
                                     {
-                                        Log.Write(LogLevel.INFO, "calendar is deleted, type: public, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
+                                        Log.Write(LogLevel.Info, "calendar is deleted, type: public, id: " + i.Item1 + ", displayname: " + (CalendarSyncStatus.getCalendarStatus(i.Item1, i.Item2)?.sDisplayNameAtOutlook ?? "status not exist")); 
                                         continue; 
                                     }
                                     strDisplayName = calendar.sDisplayName;
@@ -294,7 +294,7 @@ namespace OutlookSync
                             // after the three RemoveAll calls.
                             if (syncCalendars.Count(x => x.Equals(pair)) == 0)
                             {
-                                Log.Write(LogLevel.INFO, $"delete outlook calendar, type: {pair.Item2}, id: {pair.Item1}, displayname: {CalendarSyncStatus.getCalendarStatus(pair.Item1, pair.Item2)?.sDisplayNameAtOutlook ?? "status not exist"}");
+                                Log.Write(LogLevel.Info, $"delete outlook calendar, type: {pair.Item2}, id: {pair.Item1}, displayname: {CalendarSyncStatus.getCalendarStatus(pair.Item1, pair.Item2)?.sDisplayNameAtOutlook ?? "status not exist"}");
                                 RDOUtil.removeM2KCalendar(CalendarSyncStatus.M2KCalendarIDToEntryID(pair));
                                 CalendarSyncStatus.removeCalendar(pair, true);
                             }
@@ -304,7 +304,7 @@ namespace OutlookSync
                     {
                         // A failure in calendar sync is only logged, so the address book sync
                         // still runs.
-                        Log.Write(LogLevel.ERROR, "Unhandling exception: {0}", e.ToString());
+                        Log.Write(LogLevel.Error, "Unhandling exception: {0}", e.ToString());
                     }
 
                     // Import adb into local.
@@ -314,7 +314,7 @@ namespace OutlookSync
                 }
                 catch(Exception e)
                 {
-                    Log.Write(LogLevel.ERROR, "Unhandling exception: {0}", e.ToString());
+                    Log.Write(LogLevel.Error, "Unhandling exception: {0}", e.ToString());
                     errorMsg = (this.TryFindResource("msgUnknownError") as string) + e.Message;
                 }
             };
@@ -415,7 +415,7 @@ namespace OutlookSync
                     }
                 }
 
-                Log.Write(LogLevel.ERROR, "Cannot find item {0} in list", syncItem.ToString());
+                Log.Write(LogLevel.Error, "Cannot find item {0} in list", syncItem.ToString());
             };
 
             bw.RunWorkerAsync();
@@ -497,7 +497,7 @@ namespace OutlookSync
                     }
                     catch (Exception e)
                     {
-                        Log.Write(LogLevel.ERROR, "Unhandling exception: {0}", e.ToString());
+                        Log.Write(LogLevel.Error, "Unhandling exception: {0}", e.ToString());
                         // A failure in event sync skips only this calendar. The remaining
                         // calendars in the list still sync.
                         continue;
@@ -509,7 +509,7 @@ namespace OutlookSync
                     string m2KEntryID = CalendarSyncStatus.M2KCalendarIDToEntryID(calendar.sID, calendar.Type);
                     if (!string.IsNullOrEmpty(m2KEntryID))
                     {
-                        Log.Write(LogLevel.INFO, $"delete outlook calendar, type: {calendar.Type}, id: {calendar.sID}, displayname: {CalendarSyncStatus.getCalendarStatus(calendar.sID, calendar.Type)?.sDisplayNameAtOutlook ?? "status not exist"}");
+                        Log.Write(LogLevel.Info, $"delete outlook calendar, type: {calendar.Type}, id: {calendar.sID}, displayname: {CalendarSyncStatus.getCalendarStatus(calendar.sID, calendar.Type)?.sDisplayNameAtOutlook ?? "status not exist"}");
                         RDOUtil.removeM2KCalendar(m2KEntryID);
                     }
                 }
@@ -533,13 +533,13 @@ namespace OutlookSync
                 M2Kcalendar.sID, M2KCalendar.getCalendarTypeFromFeed(M2Kcalendar.sFeeds));
             if (calendarStatus == null) 
             {
-                Log.Write(LogLevel.ERROR, $"Cannot get calendarID of {M2Kcalendar.sDisplayName}");
+                Log.Write(LogLevel.Error, $"Cannot get calendarID of {M2Kcalendar.sDisplayName}");
                 return; 
             }
             RDOFolder rdoCalendar = RDOUtil.getM2KCalendarByEntryID(calendarStatus.sRDOEntryID);
             if (rdoCalendar == null) 
             {
-                Log.Write(LogLevel.ERROR, $"Cannot get RDOFolder of {calendarStatus.sM2KCalendarID}");
+                Log.Write(LogLevel.Error, $"Cannot get RDOFolder of {calendarStatus.sM2KCalendarID}");
                 return; 
             }
 

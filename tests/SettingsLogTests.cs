@@ -80,7 +80,7 @@ namespace OutlookSync.Tests
         public void logDropsLinesAboveLevelAndWritesTheDayFile()
         {
             Log.setLogFile(Path.Combine(_sDir, "log"));
-            Log.Level = LogLevel.INFO;
+            Log.Level = LogLevel.Info;
 
             Log.Write(LogLevel.DEBUG, "hidden {0}", 1);
             Log.Write(LogLevel.Error, "shown {0}", 2);
