@@ -3,17 +3,14 @@ using System;
 namespace Utility
 {
     /// <summary>
-    /// Outcomes of a request to the M2K server. The three failures each stand under two names.
+    /// Outcomes of a request to the M2K server.
     /// </summary>
     public enum M2KErrorNum
     {
         SUCCESS = 0,
         PASSWORD_EXPIRE = 1,
-        InvalidUserPassword = PASSWORD_EXPIRE,
         API_REQUEST_ERROR = 2,
-        NetworkFailed = API_REQUEST_ERROR,
-        API_RESPONSE_ERROR = 3,
-        OtherFailed = API_RESPONSE_ERROR
+        API_RESPONSE_ERROR = 3
     }
 
     public enum M2KCalendarType

@@ -12,14 +12,12 @@ namespace Utility
     public static class Settings
     {
         /// <summary>
-        /// acnt/ACCOUNT and conf/Configuration are the same two files under two names.
+        /// The two settings files.
         /// </summary>
         public enum type
         {
-            acnt = 0,
-            ACCOUNT = acnt,
-            conf = 1,
-            Configuration = conf
+            ACCOUNT = 0,
+            Configuration = 1
         }
 
         public class Configuration
@@ -165,8 +163,8 @@ namespace Utility
         public static void save()
         {
             syncData.setSaved();
-            save(type.acnt);
-            save(type.conf);
+            save(type.ACCOUNT);
+            save(type.Configuration);
         }
 
         public static void save(type t)
@@ -175,7 +173,7 @@ namespace Utility
             {
                 try
                 {
-                    if (t == type.acnt)
+                    if (t == type.ACCOUNT)
                     {
                         account.bValidate = true;
                         File.WriteAllText(accountFile, JsonConvert.SerializeObject(account, Formatting.Indented));

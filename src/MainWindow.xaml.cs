@@ -286,16 +286,16 @@ namespace OutlookSync
                         // validate.
                         switch (M2KUtil.login())
                         {
-                            case M2KErrorNum.InvalidUserPassword:
+                            case M2KErrorNum.PASSWORD_EXPIRE:
                                 _pagePassword.retryCallback = new retryCallback(btnNext_Click);
                                 _nStatus = RunningStatus.SettingPassword;
                                 break;
-                            case M2KErrorNum.NetworkFailed:
+                            case M2KErrorNum.API_REQUEST_ERROR:
                                 _pageError.msg = (string)TryFindResource("msgConnectionError");
                                 _pageError.retryCallback = new retryCallback(btnNext_Click);
                                 _nStatus = RunningStatus.InitRDOError;
                                 break;
-                            case M2KErrorNum.OtherFailed:
+                            case M2KErrorNum.API_RESPONSE_ERROR:
                                 _pageError.msg = (string)TryFindResource("msgLoginError");
                                 _pageError.retryCallback = new retryCallback(btnNext_Click);
                                 _nStatus = RunningStatus.InitRDOError;
@@ -317,14 +317,14 @@ namespace OutlookSync
                         {
                             // A wrong password leaves the state at SettingPassword, so the
                             // password page is shown again and the timer keeps retrying.
-                            case M2KErrorNum.InvalidUserPassword:
+                            case M2KErrorNum.PASSWORD_EXPIRE:
                                 break;
-                            case M2KErrorNum.NetworkFailed:
+                            case M2KErrorNum.API_REQUEST_ERROR:
                                 _pageError.msg = (string)TryFindResource("msgConnectionError");
                                 _pageError.retryCallback = new retryCallback(btnNext_Click);
                                 _nStatus = RunningStatus.InitRDOError;
                                 break;
-                            case M2KErrorNum.OtherFailed:
+                            case M2KErrorNum.API_RESPONSE_ERROR:
                                 _pageError.msg = (string)TryFindResource("msgLoginError");
                                 _pageError.retryCallback = new retryCallback(btnNext_Click);
                                 _nStatus = RunningStatus.InitRDOError;
@@ -332,7 +332,7 @@ namespace OutlookSync
                             default:
                                 // The account is saved only after a successful login, so a
                                 // rejected password is never persisted.
-                                Settings.save(Settings.type.acnt);
+                                Settings.save(Settings.type.ACCOUNT);
 
                                 if (Settings.syncData.Validate() == false)
                                 {
@@ -355,7 +355,7 @@ namespace OutlookSync
 
                         switch (M2KUtil.login())
                         {
-                            case 0:
+                            case M2KErrorNum.SUCCESS:
                                 // The e-mail address is taken from the session string: the part
                                 // before the first ':' and then everything after the first '.'.
                                 // For "abc.user@host:xyz" that gives "user@host". Any missing
@@ -395,7 +395,7 @@ namespace OutlookSync
                                     Settings.account.sEmail = email;
                                 }
 
-                                Settings.save(Settings.type.acnt);
+                                Settings.save(Settings.type.ACCOUNT);
                                 
                                 App.iconHandler.setRunStartup(Settings.conf.bRunStartup);
                                 Log.Write(LogLevel.AllInfo, "Finish setting of account");

@@ -349,7 +349,7 @@ namespace OutlookSync
                     // anything changed on the server while this run was in progress falls after
                     // the stored mark.
                     Settings.conf.nLastSyncStartTime = Util.datetime2Timestamp(stStartTime);
-                    Settings.save(Settings.type.conf);
+                    Settings.save(Settings.type.Configuration);
 
                     // 排序log，失敗在最上面，成功在最下面
                     List<progressText> lstPlaceAtDown = new List<progressText>();

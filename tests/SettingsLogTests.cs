@@ -42,7 +42,7 @@ namespace OutlookSync.Tests
             Settings.account.sHost = "http://mail.example.com";
             Settings.account.bRememberPass = bRememberPass;
             Settings.account.sLanguage = "en-US";
-            Settings.save(Settings.type.acnt);
+            Settings.save(Settings.type.ACCOUNT);
 
             Settings.load();
 
