@@ -58,13 +58,6 @@ namespace Utility
             /// </summary>
             public bool bValidate;
 
-            [JsonIgnore]
-            public string sMailServer
-            {
-                get { return sHost; }
-                set { sHost = value; }
-            }
-
             public bool ShouldSerializesPassword()
             {
                 return bRememberPass;

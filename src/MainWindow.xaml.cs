@@ -416,10 +416,10 @@ namespace OutlookSync
             }
             catch (Exception ex) 
             {
-                // Any exception ends in UnknownError with the full exception text on the error
-                // page and a retry that restarts through btnNext_Click.
+                // Any exception ends on the error page with the full exception text and a retry
+                // that restarts through btnNext_Click.
                 Log.Write(LogLevel.Error, "init worker run failed, exception: {0}", ex.ToString());
-                _nStatus = RunningStatus.UnknownError;
+                _nStatus = RunningStatus.InitRDOError;
                 _pageError.msg = (string)TryFindResource("msgUnknownError") + ex.ToString();
                 _pageError.retryCallback = new retryCallback(btnNext_Click);
             }

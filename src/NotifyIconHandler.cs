@@ -267,7 +267,7 @@ namespace OutlookSync
             // left alone until one exists.
             Settings.conf.bEncryptedConnectionMode = s.Checked;
             Settings.save(Settings.type.Configuration);
-            if (Settings.account.sMailServer == null)
+            if (Settings.account.sHost == null)
             {
                 return;
             }
@@ -279,7 +279,7 @@ namespace OutlookSync
             {
                 // Turning encryption off rebuilds the URI from the stored server address, which
                 // drops any HTTPS enforcement.
-                M2KUtil.uri = new Uri(Settings.account.sMailServer);
+                M2KUtil.uri = new Uri(Settings.account.sHost);
             }
         }
         private void pauseSync(object sender, EventArgs e)

@@ -48,7 +48,7 @@ namespace OutlookSync.Tests
 
             Assert.True(Settings.AccountFileExist());
             Assert.True(Settings.account.bValidate);
-            Assert.Equal("http://mail.example.com", Settings.account.sMailServer);
+            Assert.Equal("http://mail.example.com", Settings.account.sHost);
             Assert.Equal(bRememberPass ? "secret" : null, Settings.account.sPassword);
             Assert.Equal("en-US", Settings.lang);
         }
