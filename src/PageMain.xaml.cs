@@ -285,7 +285,7 @@ namespace OutlookSync
                         syncCalendars.RemoveAll(x => (x.Item2 == M2KCalendarType.Public && !(public_calendars.Exists(y => y.sID == x.Item1 && y.Type == x.Item2))));
 
                         // Remove not in sync list calendar
-                        // M2K calendar will not be found in Settings.confData.SyncCalendars when first time sync
+                        // M2K calendar will not be found in Settings.syncData.SyncCalendars when first time sync
                         foreach (var pair in existCalendars)
                         {
                             // This runs after syncCalendars has been pruned of server-deleted
